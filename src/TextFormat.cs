@@ -21,7 +21,7 @@ namespace SP48
             return output;
         }
 
-        public static string FormatValueString(int value, bool presentAsDouble, bool displayHex, bool padLeft, bool displayHexPrefix)
+        public static string FormatValueString(int value, bool presentAsDouble, bool displayHex, bool padLeft, bool displayHexPrefix = false)
         {
             string result;
             string prefix;

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SP48
+{
+    public partial class App : Application
+    {
+    }
+}
