@@ -3,6 +3,16 @@ namespace SP48
     // Shell until the sound issue lands.
     public class AYController
     {
+        public AYController(UserSettings userSettings, TStateCounter tStateCounter, Multimedia.Timer timer)
+        {
+            Channels = new AYSignal[0];
+        }
+
+        /// <summary>
+        /// Channels A, B and C.
+        /// </summary>
+        public AYSignal[] Channels { get; }
+
         public int Read()
         {
             return 0xFF;

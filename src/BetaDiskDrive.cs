@@ -10,6 +10,10 @@ namespace SP48
         public int CurrentSector { get; set; }
         public int CurrentSide { get; set; }
 
+        public void InsertDisk(byte[] image)
+        {
+        }
+
         public void EjectDisk()
         {
         }

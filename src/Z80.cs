@@ -3,6 +3,28 @@ namespace SP48
     // Shell until the CPU issue lands: the registers that the first commit's files set and read.
     public class Z80
     {
+        public Z80(Memory memory, InPort inPort, OutPort outPort, TStateCounter tStateCounter)
+        {
+        }
+
+        public bool Halted { get; set; }
+
+        public void Execute()
+        {
+        }
+
+        public bool Interrupt()
+        {
+            return false;
+        }
+
+        public void NonMaskableInterrupt()
+        {
+        }
+
+        public event System.Action<int> MemoryRead;
+        public event System.Action<int> MemoryWritten;
+
         public int A { get; set; }
         public int F { get; set; }
         public int B { get; set; }
