@@ -147,7 +147,7 @@ namespace SP48
                         int length = blockLength - 3;
                         byte[] tempByteContent = new byte[length];
 
-                        if (flagsByte == 1) //block compressed with gzip
+                        if (flagsByte == 1) //block compressed with zlib
                         {
                             Array.Copy(_snapshotArray, offset + 3, tempByteContent, 0, length);
                             byte[] testByteArray = decompress(tempByteContent);
@@ -170,9 +170,10 @@ namespace SP48
 
         private byte[] decompress(byte[] compressed)
         {
-            using (var compressedStream = new MemoryStream(compressed))         
+            // zlib data: a 2-byte header, then deflate
+            using (var compressedStream = new MemoryStream(compressed, 2, compressed.Length - 2))
             using (var resultStream = new MemoryStream())
-            using (var zipStream = new GZipStream(compressedStream, CompressionMode.Decompress))
+            using (var zipStream = new DeflateStream(compressedStream, CompressionMode.Decompress))
             {
                 try
                 {

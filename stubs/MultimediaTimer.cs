@@ -1,13 +1,17 @@
 // Stand-in for the Multimedia.Timer class (a Windows multimedia timer), which no package registry serves.
-// A small working timer on System.Threading: Tick is raised every Period milliseconds between Start and Stop.
+// A small working timer on System.Threading: Tick is raised every Period milliseconds between Start and Stop,
+// on a thread of its own. Ticks are due at fixed times from Start, so a late tick is followed by an early one
+// and the rate stays right on average.
 using System;
+using System.Diagnostics;
 using System.Threading;
 
 namespace Multimedia
 {
     public class Timer
     {
-        private System.Threading.Timer _timer;
+        private Thread _thread;
+        private volatile bool _running;
 
         public event EventHandler Tick;
 
@@ -16,20 +20,50 @@ namespace Multimedia
         /// </summary>
         public int Period { get; set; } = 20;
 
-        public bool IsRunning { get; private set; }
+        public bool IsRunning
+        {
+            get { return _running; }
+        }
 
         public void Start()
         {
-            Stop();
-            _timer = new System.Threading.Timer(state => Tick?.Invoke(this, EventArgs.Empty), null, Period, Period);
-            IsRunning = true;
+            if (_running)
+            {
+                return;
+            }
+
+            _running = true;
+            _thread = new Thread(Run) { IsBackground = true, Name = "Multimedia.Timer" };
+            _thread.Start();
         }
 
         public void Stop()
         {
-            _timer?.Dispose();
-            _timer = null;
-            IsRunning = false;
+            _running = false;
+            if (_thread != null && _thread != Thread.CurrentThread)
+            {
+                _thread.Join();
+            }
+
+            _thread = null;
+        }
+
+        private void Run()
+        {
+            Stopwatch stopwatch = Stopwatch.StartNew();
+            long due = Period;
+
+            while (_running)
+            {
+                if (stopwatch.ElapsedMilliseconds < due)
+                {
+                    Thread.Sleep(1);
+                    continue;
+                }
+
+                due += Period;
+                Tick?.Invoke(this, EventArgs.Empty);
+            }
         }
     }
 }
