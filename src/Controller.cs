@@ -30,7 +30,6 @@ namespace SP48
         private Multimedia.Timer _timer;
         private WaveOutEvent _waveOut;
         private Joystick _joystick;
-        private BetaDiskController _betaDiskController;
         private Plus3DiskController _plus3DiskController;
         private Beeper _beeper;
         private bool _turbo;
@@ -80,6 +79,7 @@ namespace SP48
         public Printer Printer { get; }
         public BetaDiskDrive BetaDiskDriveA { get; }
         public BetaDiskDrive BetaDiskDriveB { get; }
+        public BetaDiskController BetaDiskController { get; private set; }
         public Breakpoints Breakpoints { get; }
         public bool IsPaused { get; private set; }
         public string BreakpointReason { get; private set; }
@@ -257,13 +257,13 @@ namespace SP48
 
             AYController = new AYController(UserSettings, TStateCounter, _timer);
             _beeper = new Beeper(TStateCounter, _timer) { BeeperOn = UserSettings.SoundToggle };
-            _betaDiskController = new BetaDiskController(BetaDiskDriveA, BetaDiskDriveB);
+            BetaDiskController = new BetaDiskController(BetaDiskDriveA, BetaDiskDriveB);
             _plus3DiskController = new Plus3DiskController();
             Mouse = new Mouse(UserSettings.Mouse);
             _joystick = new Joystick();
 
-            InPort = new InPort(AYController, Memory, Mouse, Hardware, UserSettings, ULAplus, _plus3DiskController, _betaDiskController, _joystick, Printer);
-            OutPort = new OutPort(Memory, AYController, _beeper, ULAplus, _plus3DiskController, _betaDiskController, Printer, UserSettings);
+            InPort = new InPort(AYController, Memory, Mouse, Hardware, UserSettings, ULAplus, _plus3DiskController, BetaDiskController, _joystick, Printer);
+            OutPort = new OutPort(Memory, AYController, _beeper, ULAplus, _plus3DiskController, BetaDiskController, Printer, UserSettings);
             InPort.InPortAddressed += OnInPortAddressed;
             OutPort.OutPortAddressed += OnOutPortAddressed;
             OutPort.OutCommandReceived += OnOutCommandReceived;
@@ -407,7 +407,7 @@ namespace SP48
             else if (pc == LoadSampleAddress && UserSettings.TapeEdgeDetect && TapeManager.IsTapePlaying)
             {
                 // Skip the passes of LD-SAMPLE that can't see an edge: B and the T-states advance, and the tape with them.
-                while (Z80.B < 0xFF && (((InPort.EarInput >> 1) ^ Z80.C) & 0x20) == 0 && !TStateCounter.FrameIsFinished)
+                while (TapeManager.IsTapePlaying && Z80.B < 0xFF && (((InPort.EarInput >> 1) ^ Z80.C) & 0x20) == 0 && !TStateCounter.FrameIsFinished)
                 {
                     Z80.B++;
                     TStateCounter.AddPeriods(LoadSampleTStates);
