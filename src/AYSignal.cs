@@ -462,8 +462,6 @@ namespace SP48
                                 this._envelopeDirection = -this._envelopeDirection;
                             }
                             
-                            this._envelopeAmplitude = AYSignal.MaxAmplitude * 0.75d;
-                            
                             // No need to adjust step here.
                             break;
                         }

@@ -105,17 +105,19 @@ namespace SP48.Tests
             Assert.Equal(0.046f * 0.4f, Samples(ay.Channels[0], 1)[0], 5);
         }
 
-        [Fact]
-        public void EnvelopePeriodNeverWrittenCountsAsOne()
+        [Theory]
+        [InlineData(0x0E, 0.0f, 0.4f)]
+        [InlineData(0x0A, 0.4f, 0.0f)]
+        public void TriangleEnvelopesRunAtPeriodOneBeforeAPeriodIsWritten(int shape, float ends, float middle)
         {
             AYController ay = NewAY();
-            // Power-on registers: envelope period 0 runs as 1, 25.6 samples; shape 0x0E rises then falls.
-            Set(ay, 13, 0x0E, 7, 0x3F, 8, 0x10);
+            // Power-on registers: envelope period 0 runs as 1, 25.6 samples; 0x0E rises then falls, 0x0A falls then rises.
+            Set(ay, 13, shape, 7, 0x3F, 8, 0x10);
 
             float[] s = Samples(ay.Channels[0], 60);
-            Assert.Equal(0.0f, s[0], 5);
-            Assert.Equal(0.4f, s[25 * 2], 5);
-            Assert.Equal(0.0f, s[51 * 2], 5);
+            Assert.Equal(ends, s[0], 5);
+            Assert.Equal(middle, s[25 * 2], 5);
+            Assert.Equal(ends, s[51 * 2], 5);
         }
 
         [Fact]
