@@ -76,7 +76,7 @@ namespace SP48
                         pauseDuration = GetWord(13);
                         _blockLength = GetLongWord(15);
 
-                        UpdateTapeListing(_blockLength, _fileContentIndex, 2, _tapeListingIndex, Signals.Count);
+                        UpdateTapeListing(_blockLength, _fileContentIndex, 16, _tapeListingIndex, Signals.Count);
                         _tapeListingIndex++;
 
                         ApplyLeaderAndSyncPulses(pilotPulses, pilotLength, firstSyncLength, secondSyncLength);
@@ -155,9 +155,10 @@ namespace SP48
 
                     case 0x25: // Loop end
                         // add each bit of signal (multiple times depending on loopcount)
+                        var loopSignals = Signals.GetRange(loopStartIndex, Signals.Count - loopStartIndex);
                         for (int i = 0; i < loopCount - 1; i++)
                         {
-                            Signals.AddRange(Signals.GetRange(loopStartIndex, (Signals.Count - 1 - loopStartIndex + 1)));
+                            Signals.AddRange(loopSignals);
                         }
                         break;
 
