@@ -32,9 +32,9 @@ namespace SP48
         {
             get
             {
-                if (CurrentTapePosition <= 0)
+                if (CurrentTapePosition <= CurrentBlock.StartPosition)
                 {
-                    return _tape.TapeListing[0];
+                    return CurrentBlock;
                 }
                 else
                 {
@@ -147,7 +147,7 @@ namespace SP48
 
                 if (_tape.TapeListing.Count == 0)
                 {
-                    _tape = null;
+                    NewTape();
                     return false;
                 }
 
