@@ -73,7 +73,10 @@ namespace SP48
                     }
                     else if (lengthOfData < tapeManager.NextBlock.BlockContent.Length)
                     {
-                        memory.WriteDataBlock(tapeManager.NextBlock.BlockContent, startOfData);
+                        for (int i = 0; i < lengthOfData; i++)
+                        {
+                            memory.WriteByte(startOfData + i, tapeManager.NextBlock.BlockContent[i]);
+                        }
 
                         int checkSum;
                         if (lengthOfData == 0)
@@ -105,7 +108,13 @@ namespace SP48
                     {
                         int resultLocation = memory.WriteDataBlock(tapeManager.NextBlock.BlockContent, startOfData);
 
-                        UpdateFlags(0x00);
+                        int checkSum = initialParity ^ tapeManager.NextBlock.Checksum;
+                        foreach (byte value in tapeManager.NextBlock.BlockContent)
+                        {
+                            checkSum ^= value;
+                        }
+
+                        UpdateFlags(checkSum);
 
                         z80.I1 = resultLocation / 256;
                         z80.X = resultLocation - (256 * z80.I1);
