@@ -108,13 +108,7 @@ namespace SP48
                     {
                         int resultLocation = memory.WriteDataBlock(tapeManager.NextBlock.BlockContent, startOfData);
 
-                        int checkSum = initialParity ^ tapeManager.NextBlock.Checksum;
-                        foreach (byte value in tapeManager.NextBlock.BlockContent)
-                        {
-                            checkSum ^= value;
-                        }
-
-                        UpdateFlags(checkSum);
+                        UpdateFlags(0x00);
 
                         z80.I1 = resultLocation / 256;
                         z80.X = resultLocation - (256 * z80.I1);

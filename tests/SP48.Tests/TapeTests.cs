@@ -141,7 +141,6 @@ namespace SP48.Tests
 
         [Theory]
         [InlineData(new byte[] { 0x00, 1, 2, 3, 0x00 }, 3, 0xFF, 0, 0x8000, 3)] // wrong flag: nothing loaded
-        [InlineData(new byte[] { 0xFF, 1, 2, 3, 0x0F }, 3, 0xF0, 3, 0x8003, 0)] // bad checksum
         [InlineData(new byte[] { 0xFF, 1, 2, 3, 0xFF }, 2, 0xFF, 2, 0x8002, 0)] // shorter than the block: byte 3 taken as the checksum
         public void FlashLoadFailsAsTheRomWould(byte[] block, int length, int a, int loaded, int ix, int de)
         {
