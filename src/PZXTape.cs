@@ -127,7 +127,7 @@ namespace SP48
             {
                 var last = Signals[Signals.Count - 1];
                 if (!last.ForceHigh && !last.ForceLow && last.PulseLength == length) last.NumberOfPulses += count;
-                else Signals.Add(new TapeSignal { NumberOfPulses = count, PulseLength = length });
+                else Signals.Add(new TapeSignal { NumberOfPulses = count, PulseLength = length, IsLeader = count > 1 });
             }
         }
     }

@@ -92,6 +92,7 @@ namespace SP48.Tests
 
             // an entry begins with the pilot before its DATA block; zero pulses set the level of the next one
             Assert.Equal("1x2168L 8062x2168 1x667 1x735 1x855H 27x855 4x1710", Signals(tape, header.StartPosition, 7));
+            Assert.Equal((true, false), (tape.Signals[header.StartPosition + 1].IsLeader, tape.Signals[header.StartPosition + 2].IsLeader));
             int end = header.StartPosition + header.NumberOfPulses;
             Assert.Equal("1x945 1x7000H", Signals(tape, end - 1, 2));
             Assert.Equal(end + 1, data.StartPosition);
