@@ -17,6 +17,7 @@ namespace SP48
         private const int SaveLoadReturnAddress = 0x053F; // SA/LD-RET
         private const int LoadBytesAddress = 0x0556;     // LD-BYTES
         private const int FlashLoadAddress = 0x056A;
+        private const int LoadSyncAddress = 0x058F;      // LD-SYNC: the leader has been found
         private const int LoadSampleAddress = 0x05ED;    // LD-SAMPLE
         private const int LoadSampleTStates = 59;        // one pass of the LD-SAMPLE loop
 
@@ -342,10 +343,6 @@ namespace SP48
                 if (TapeManager.IsTapePlaying)
                 {
                     TapeManager.ProcessTapeData((uint)elapsed);
-                    if (UserSettings.TapeSpeedLoad && TapeManager.CurentSignalIsLeader)
-                    {
-                        TapeManager.SkipSignal();
-                    }
                 }
             }
 
@@ -414,6 +411,11 @@ namespace SP48
                     TStateCounter.TotalTStates += LoadSampleTStates;
                     TapeManager.ProcessTapeData(LoadSampleTStates);
                 }
+            }
+            else if (pc == LoadSyncAddress && UserSettings.TapeSpeedLoad && TapeManager.CurentSignalIsLeader)
+            {
+                // The ROM has seen enough of the leader: the rest of it is cut short.
+                TapeManager.SkipSignal();
             }
             else if (pc == SaveBytesAddress && TapeManager.IsRecording)
             {
@@ -500,7 +502,7 @@ namespace SP48
         }
 
         /// <summary>
-        /// Queues PC keys (names as InPort takes them) to be typed after a delay of some frames; the tape plays after the last.
+        /// Queues PC keys (names as InPort takes them) to be typed after a delay of some frames; the tape plays from the last.
         /// </summary>
         private void TypeKeys(int delayFrames, params string[][] keys)
         {
@@ -534,6 +536,11 @@ namespace SP48
                 {
                     InPort.HandleKeyDown(part, false);
                 }
+
+                if (_typedKeys.Count == 1 && !TapeManager.IsTapeEmpty)
+                {
+                    TapeManager.PlayTape(true);
+                }
             }
             else if (_typingFrame == KeyFrames)
             {
@@ -548,10 +555,6 @@ namespace SP48
             {
                 _typingFrame = 0;
                 _typedKeys.Dequeue();
-                if (_typedKeys.Count == 0 && !TapeManager.IsTapeEmpty)
-                {
-                    TapeManager.PlayTape(true);
-                }
             }
         }
     }
