@@ -80,8 +80,11 @@ namespace SP48
             _renderer = new ScreenRenderer(_controller.Memory, _controller.TStateCounter, _controller.Hardware, _controller.ULAplus,
                 _userSettings.VisibleBorderWidth, () => _controller.OutPort.BorderColour);
             CreateBitmap(ScreenPalettes.Spectrum);
-            _controller.ULAplus.ULAplusActivated += (s, args) => Dispatcher.InvokeAsync(() => CreateBitmap(ScreenPalettes.ULAplus));
-            _controller.ULAplus.ULAplusDeActivated += (s, args) => Dispatcher.InvokeAsync(() => CreateBitmap(ScreenPalettes.Spectrum));
+            if (_userSettings.ULAplusToggle)
+            {
+                _controller.ULAplus.ULAplusActivated += (s, args) => Dispatcher.InvokeAsync(() => CreateBitmap(ScreenPalettes.ULAplus));
+                _controller.ULAplus.ULAplusDeActivated += (s, args) => Dispatcher.InvokeAsync(() => CreateBitmap(ScreenPalettes.Spectrum));
+            }
 
             for (int mode = 0; mode <= 4; mode++)
             {

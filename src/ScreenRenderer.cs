@@ -87,7 +87,7 @@ namespace SP48
             if (row < 0 || row >= PaperHeight || col < 0 || col >= PaperWidth)
             {
                 byte border = _borderColour();
-                if (_uLAplus.Active)
+                if (_uLAplus.Active && _uLAplus.Toggle)
                 {
                     border = _uLAplus.GetBorderColourIndex(border);
                 }
@@ -102,7 +102,7 @@ namespace SP48
             byte ink;
             byte paper;
 
-            if (_uLAplus.Active)
+            if (_uLAplus.Active && _uLAplus.Toggle)
             {
                 ink = _uLAplus.GetForegroundColourValue(attribute);
                 paper = _uLAplus.GetBackgroundColourValue(attribute);

@@ -97,7 +97,7 @@ namespace SP48.Tests
         }
 
         [Fact]
-        public void ULAplusColoursWhileActiveWithoutFlash()
+        public void ULAplusColoursWhileActiveAndSwitchedOnWithoutFlash()
         {
             var screen = Renderer(0);
             SetPalette(50, 0x1C); // FLASH and BRIGHT: group 3, ink 2
@@ -113,6 +113,12 @@ namespace SP48.Tests
             Assert.Equal(0x1C, Paper(screen, 0, 0));
             Assert.Equal(0xE3, Paper(screen, 1, 0));
             Assert.Equal(0x03, screen.PixelBuffer[0]);
+
+            // with ULAplus switched off in the settings, the Spectrum's colours stay
+            _uLAplus.Toggle = false;
+            _counter.FrameTStates = 0;
+            _counter.AddPeriods(69888);
+            Assert.Equal(11, Paper(screen, 0, 0));
         }
 
         private void SetPalette(int index, byte colour)
