@@ -99,7 +99,7 @@ namespace SP48
         /// <summary>
         /// The ROM files that Memory reads for a hardware mode: banks 0 to 3, and the TR-DOS ROM in bank 4.
         /// </summary>
-        public static string[] RomFileNames(int hardwareMode, bool betaDisk)
+        private static string[] RomFileNames(int hardwareMode, bool betaDisk)
         {
             string trdos = betaDisk ? "trdos.rom" : string.Empty;
             switch (hardwareMode)

@@ -20,11 +20,6 @@ namespace Multimedia
         /// </summary>
         public int Period { get; set; } = 20;
 
-        public bool IsRunning
-        {
-            get { return _running; }
-        }
-
         public void Start()
         {
             if (_running)
