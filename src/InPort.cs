@@ -162,7 +162,7 @@ namespace SP48
 
                     case 251:
 
-                        if (_printer.Visibility == Visibility.Visible)
+                        if (_printer.IsAttached)
                         {
                             data = 1;
                             if (_printer.Newline)

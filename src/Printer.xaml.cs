@@ -7,7 +7,7 @@ using System.Windows.Media.Imaging;
 namespace SP48
 {
     /// <summary>
-    /// The ZX Printer: shown means attached (InPort reads port 0xFB through Visibility and Newline).
+    /// The ZX Printer: shown means attached (InPort reads port 0xFB through IsAttached and Newline).
     /// </summary>
     public partial class Printer : Window
     {
@@ -17,12 +17,19 @@ namespace SP48
 
         private readonly List<byte[]> _lines = new List<byte[]>(); // the printed lines, one byte (Gray8) a pixel
         private int _column;
+        private bool _motorStarted; // the line's motor-start OUT came; the next OUT is its first dot
 
         public Printer()
         {
             InitializeComponent();
             Newline = true;
+            IsVisibleChanged += (sender, e) => IsAttached = IsVisible;
         }
+
+        /// <summary>
+        /// True while the window is shown; kept as a plain bool so that the machine's thread can read it.
+        /// </summary>
+        public bool IsAttached { get; private set; }
 
         /// <summary>
         /// True at a line's start, before its first pixel is printed.
@@ -31,11 +38,24 @@ namespace SP48
 
         /// <summary>
         /// Prints the next pixel of the line: black for a dot, white for a blank.
+        /// At a line's start the first OUT only starts the motor: it prints nothing and Newline stays true.
+        /// A detached (hidden) printer takes nothing.
         /// </summary>
         public void Process(bool dot)
         {
+            if (!IsAttached)
+            {
+                return;
+            }
+
             if (Newline)
             {
+                _motorStarted = !_motorStarted;
+                if (_motorStarted)
+                {
+                    return;
+                }
+
                 _lines.Add(new byte[LineWidth]);
                 _column = 0;
                 Newline = false;
