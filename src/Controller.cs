@@ -254,10 +254,9 @@ namespace SP48
             ULAplus = new ULAplus(UserSettings.ULAplusToggle);
 
             _timer = new Multimedia.Timer { Period = UserSettings.TimerPeriod };
-            _timer.Tick += OnTimerTick;
-
             AYController = new AYController(UserSettings, TStateCounter, _timer);
             _beeper = new Beeper(TStateCounter, _timer) { BeeperOn = UserSettings.SoundToggle };
+            _timer.Tick += OnTimerTick; // after the parts' NewFrame: a tick starts their frame, then runs it
             BetaDiskController = new BetaDiskController(BetaDiskDriveA, BetaDiskDriveB);
             _plus3DiskController = new Plus3DiskController();
             Mouse = new Mouse(UserSettings.Mouse);
@@ -285,7 +284,7 @@ namespace SP48
                 }
 
                 mixer.AddInputStream(_beeper);
-                _waveOut = new WaveOutEvent();
+                _waveOut = new WaveOutEvent { DesiredLatency = 2 * UserSettings.TimerPeriod, NumberOfBuffers = 2 }; // a frame a read
                 _waveOut.Init(mixer);
             }
         }
