@@ -326,7 +326,7 @@ namespace SP48
 
         private void TxtBreakpointOutPort_LostFocus(object sender, RoutedEventArgs e)
         {
-            SetBreakPointOutPort(Conversions.StringToInteger(txtBreakpointOutPort.Text, _displayHex, 0, 65535, true).Value);
+            SetBreakPointOutPort(Conversions.StringToInteger(txtBreakpointOutPort.Text, _displayHex, 0, 65535, true) ?? _controller.BreakpointOutPort);
         }
 
         private void ChkInFunctionBreakpoint_Unchecked(object sender, RoutedEventArgs e)
@@ -356,7 +356,7 @@ namespace SP48
 
         private void TxtBreakpointInPort_LostFocus(object sender, RoutedEventArgs e)
         {
-            SetBreakPointInPort(Conversions.StringToInteger(txtBreakpointInPort.Text, _displayHex, 0, 65535, true).Value);
+            SetBreakPointInPort(Conversions.StringToInteger(txtBreakpointInPort.Text, _displayHex, 0, 65535, true) ?? _controller.BreakpointInPort);
         }
         #endregion
 

@@ -340,18 +340,22 @@ namespace SP48
             {
                 case "Up":
                     _in31 = _in31 & 247;
+                    KeyToPort(ZXKeyboardPortMap.Key("7"), false);
                     break;
 
                 case "Down":
                     _in31 = _in31 & 251;
+                    KeyToPort(ZXKeyboardPortMap.Key("6"), false);
                     break;
 
                 case "Left":
                     _in31 = _in31 & 253;
+                    KeyToPort(ZXKeyboardPortMap.Key("5"), false);
                     break;
 
                 case "Right":
                     _in31 = _in31 & 254;
+                    KeyToPort(ZXKeyboardPortMap.Key("8"), false);
                     break;
 
                 case "B":

@@ -132,7 +132,7 @@ namespace SP48
             var key = Convert.ToString(e.Key == Key.System ? e.SystemKey : e.Key);
             _controller.InPort.HandleKeyDown(key, System.Windows.Input.Keyboard.IsKeyDown(Key.RightShift));
             _controller.KeyDownCommands(key);
-            e.Handled = true;
+            e.Handled = e.Key != Key.System; // Alt combinations (Alt+F4, the menu's keys) go on to the window
         }
 
         protected override void OnKeyUp(KeyEventArgs e)
@@ -146,7 +146,7 @@ namespace SP48
             var key = Convert.ToString(e.Key == Key.System ? e.SystemKey : e.Key);
             _controller.InPort.HandleKeyUp(key, System.Windows.Input.Keyboard.IsKeyDown(Key.RightShift));
             _controller.KeyUpCommands(key);
-            e.Handled = true;
+            e.Handled = e.Key != Key.System;
         }
 
         private void ImgScreen_MouseMove(object sender, MouseEventArgs e)
@@ -155,7 +155,10 @@ namespace SP48
             if (_lastMousePosition.HasValue)
             {
                 int scale = _userSettings.ScreenScaleFactor;
-                _controller.Mouse.Move((int)(position.X - _lastMousePosition.Value.X) / scale, (int)(position.Y - _lastMousePosition.Value.Y) / scale);
+                int x = (int)(position.X - _lastMousePosition.Value.X) / scale;
+                int y = (int)(position.Y - _lastMousePosition.Value.Y) / scale;
+                _controller.Mouse.Move(x, y);
+                position = new Point(_lastMousePosition.Value.X + x * scale, _lastMousePosition.Value.Y + y * scale); // the remainder stays
             }
 
             _lastMousePosition = position;

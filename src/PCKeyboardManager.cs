@@ -44,7 +44,7 @@ namespace SP48
             Add("OemMinus", "J", "SYMB SHIFT");
             Add("OemPlus", "L", "SYMB SHIFT");
             Add("OemQuestion", "V", "SYMB SHIFT");
-            Add("OemSemicolon", "O", "SYMB SHIFT");
+            Add("Oem1", "O", "SYMB SHIFT"); // Key.OemSemicolon is Key.Oem1, and ToString() gives "Oem1"
             Add("OemQuotes", "7", "SYMB SHIFT");
             Add("Subtract", "J", "SYMB SHIFT");
             Add("Add", "K", "SYMB SHIFT");

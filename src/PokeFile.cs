@@ -5,7 +5,8 @@ using System.IO;
 namespace SP48
 {
     /// <summary>
-    /// One POKE of a trainer. Bank bit 3 set: the paged memory; else the RAM bank in bits 0-2.
+    /// One POKE of a trainer. Bank bit 3 set: the paged memory, at Address; else the RAM bank in bits 0-2,
+    /// at Address, its place in the bank.
     /// </summary>
     public class Poke
     {
@@ -90,6 +91,11 @@ namespace SP48
                         OriginalValue = byte.Parse(fields[3]),
                         IsEditable = value == 256
                     };
+
+                    if (!BitOps.CheckBit(poke.MemoryBank, 3))
+                    {
+                        poke.Address &= 0x3FFF; // the place in the bank, as Memory.WriteByteToRAMBank takes it
+                    }
 
                     if (poke.IsEditable)
                     {

@@ -151,6 +151,12 @@ namespace SP48
                         {
                             Array.Copy(_snapshotArray, offset + 3, tempByteContent, 0, length);
                             byte[] testByteArray = decompress(tempByteContent);
+                            if (testByteArray == null)
+                            {
+                                ValidFile = false; // broken zlib data
+                                return;
+                            }
+
                             _memory.LoadBank(memoryBank, testByteArray, 0);                              
                         }
                         else

@@ -32,6 +32,7 @@ namespace SP48.Tests
             Assert.Equal(35137, trainers[0].CustomAddress);
             Assert.Equal(3, trainers[1].Pokes[0].MemoryBank);
             Assert.Equal(12, trainers[1].Pokes[0].Value);
+            Assert.Equal(0, trainers[1].Pokes[0].Address); // bank 3's place 0, as Memory.WriteByteToRAMBank takes it
         }
 
         [Theory]
@@ -40,6 +41,7 @@ namespace SP48.Tests
         [InlineData("D6", null, 4, 4)]
         [InlineData("OemComma", "SYMB SHIFT", 7, 3)]
         [InlineData("Back", "CAPS SHIFT", 4, 0)]
+        [InlineData("Oem1", "SYMB SHIFT", 5, 1)]
         public void PCKeyReachesItsHalfRowBit(string pcKey, string addKey, int halfRow, int bit)
         {
             PCKeyMap map = new PCKeyboardManager("UK").GetZXKey(pcKey);

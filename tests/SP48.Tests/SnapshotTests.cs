@@ -86,5 +86,14 @@ namespace SP48.Tests
             Assert.False(snapshot.Load(null, memory, null, null, null));
             Assert.False(snapshot.ValidFile);
         }
+
+        [Fact]
+        public void SzxWithABrokenCompressedPageIsNotValid()
+        {
+            var file = new List<byte>(Encoding.ASCII.GetBytes("ZXST")) { 1, 4, 1, 0 };
+            AddBlock(file, "RAMP", new byte[] { 1, 0, 5, 0x78, 0x9C, 0xFF, 0xFF }); // zlib header, then a reserved deflate block type
+
+            Assert.False(new SZXSnapshot(file.ToArray(), true).Load(null, new Memory(0, new string[5]), null, null, null));
+        }
     }
 }
