@@ -53,7 +53,8 @@ namespace SP48
                 return;
             }
 
-            _controller.FrameCompleted += (s, args) => _bitmap.UpdateBitmap(_renderer.PixelBuffer);
+            // the bitmap and the renderer are read together on the window's thread, where SetUpMachine changes them
+            _controller.FrameCompleted += (s, args) => Dispatcher.InvokeAsync(() => _bitmap.UpdateBitmap(_renderer.PixelBuffer));
             _controller.MachineRebuilt += (s, args) => Dispatcher.InvokeAsync(SetUpMachine);
 
             _tapePlayer = new TapePlayer(_controller.TapeManager, _userSettings) { Owner = this };
@@ -91,6 +92,17 @@ namespace SP48
                 ((MenuItem)FindName("mnuHardware" + mode)).IsChecked = mode == _userSettings.HWMode;
             }
 
+            mnuSound.IsChecked = _userSettings.SoundToggle;
+            mnuAYStereo.IsChecked = _userSettings.AYStereoToggle;
+            mnuAY48K.IsChecked = _userSettings.AY48KToggle;
+            mnuULAplus.IsChecked = _userSettings.ULAplusToggle;
+            mnuBetaDisk.IsChecked = _userSettings.BetaDiskToggle;
+            mnuKempstonMouse.IsChecked = _userSettings.Mouse == "Kempston";
+            foreach (MenuItem border in new[] { mnuZeroBorder, mnuSmallBorder, mnuMediumBorder, mnuLargeBorder })
+            {
+                border.IsChecked = (int)border.Tag == _userSettings.VisibleBorderWidth;
+            }
+
             if (_keyboard != null)
             {
                 _keyboard.Close();
@@ -107,10 +119,13 @@ namespace SP48
         }
 
         /// <summary>
-        /// Rebuilds the machine; a missing ROM file is said, not thrown.
+        /// Rebuilds the machine; a missing ROM file is said, not thrown, and the settings that pick the ROMs are put
+        /// back and their machine runs again, so that the menu, the machine and Current.ssp agree.
         /// </summary>
         private void Rebuild(Action rebuild)
         {
+            int hardwareMode = _userSettings.HWMode;
+            bool betaDisk = _userSettings.BetaDiskToggle;
             try
             {
                 rebuild();
@@ -118,6 +133,12 @@ namespace SP48
             catch (FileNotFoundException ex)
             {
                 WpfMessageBox.Show("SoftSpectrum 48", "A ROM file is missing: " + ex.FileName, WpfMessageBoxType.Error);
+                if (hardwareMode != _userSettings.HWMode || betaDisk != _userSettings.BetaDiskToggle)
+                {
+                    _userSettings.HWMode = hardwareMode;
+                    _userSettings.BetaDiskToggle = betaDisk;
+                    _controller.Reset();
+                }
             }
         }
 
@@ -204,17 +225,20 @@ namespace SP48
             if (file.Length > 0)
             {
                 UserSettings loaded = _userSettings.Load(file);
-                foreach (var property in typeof(UserSettings).GetProperties())
+                Rebuild(() =>
                 {
-                    if (property.CanWrite)
+                    foreach (var property in typeof(UserSettings).GetProperties())
                     {
-                        property.SetValue(_userSettings, property.GetValue(loaded));
+                        if (property.CanWrite)
+                        {
+                            property.SetValue(_userSettings, property.GetValue(loaded));
+                        }
                     }
-                }
 
+                    _controller.Reset();
+                });
                 _tapePlayer.UpdateSettings();
                 _controller.InPort.UpdatePCKeyboardManager(_userSettings.PCKeyboard);
-                Rebuild(_controller.Reset);
             }
         }
 
@@ -250,6 +274,36 @@ namespace SP48
         {
             int mode = int.Parse((string)((MenuItem)sender).Tag);
             Rebuild(() => _controller.ChangeHardwareMode(mode));
+        }
+
+        /// <summary>
+        /// An option that the Controller reads when it builds: the item's Tag names the UserSettings member.
+        /// </summary>
+        private void MnuRebuildToggle_Click(object sender, RoutedEventArgs e)
+        {
+            var item = (MenuItem)sender;
+            Rebuild(() =>
+            {
+                typeof(UserSettings).GetProperty((string)item.Tag).SetValue(_userSettings, item.IsChecked);
+                _controller.Reset();
+            });
+        }
+
+        private void MnuAY48K_Click(object sender, RoutedEventArgs e)
+        {
+            _userSettings.AY48KToggle = mnuAY48K.IsChecked; // the ports read it as they are used
+        }
+
+        private void MnuKempstonMouse_Click(object sender, RoutedEventArgs e)
+        {
+            _userSettings.Mouse = mnuKempstonMouse.IsChecked ? "Kempston" : "None";
+            _controller.Mouse.IsEnabled = mnuKempstonMouse.IsChecked;
+        }
+
+        private void MnuBorder_Click(object sender, RoutedEventArgs e)
+        {
+            _userSettings.VisibleBorderWidth = (int)((MenuItem)sender).Tag;
+            SetUpMachine();
         }
 
         private void MnuInsertDisk_Click(object sender, RoutedEventArgs e)
