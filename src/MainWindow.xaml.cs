@@ -238,7 +238,6 @@ namespace SP48
                     _controller.Reset();
                 });
                 _tapePlayer.UpdateSettings();
-                _controller.InPort.UpdatePCKeyboardManager(_userSettings.PCKeyboard);
             }
         }
 
