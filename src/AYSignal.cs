@@ -62,6 +62,11 @@ namespace SP48
         /// Queue of sound synchornization events.
         /// </summary>
         private AYInstructionQueueEntry[] _instructionQueue;
+
+        /// <summary>
+        /// Taken by Read (the audio thread) and NewFrame (the timer thread) around the queue and its positions.
+        /// </summary>
+        private readonly object _queueLock = new object();
         
         /// <summary>
         /// Next position in the sound synchronization queue to store 
@@ -226,6 +231,11 @@ namespace SP48
         /// <param name="parameter">Instruction parameter.</param>
         public void ReceiveInstruction(int instruction, double parameter)
         {
+            if(this._nextWritePos == this._instructionQueue.Length)
+            {
+                Array.Resize(ref this._instructionQueue, this._instructionQueue.Length * 2);
+            }
+
             this._instructionQueue[this._nextWritePos] = 
                 new AYInstructionQueueEntry()
             {
@@ -274,12 +284,15 @@ namespace SP48
 
                 if(!this.Mute)
                 {
-                    while(this._instructionQueue[this._nextReadPos] != null && 
-                        this._nextReadPos < this._nextWritePos &&
-                        this._currentSampleNumber >= this._instructionQueue[this._nextReadPos].SampleNumber)
+                    lock(this._queueLock)
                     {
-                        this.ExecuteInstruction();
-                        this._nextReadPos++;
+                        while(this._nextReadPos < this._nextWritePos &&
+                            this._instructionQueue[this._nextReadPos] != null && 
+                            this._currentSampleNumber >= this._instructionQueue[this._nextReadPos].SampleNumber)
+                        {
+                            this.ExecuteInstruction();
+                            this._nextReadPos++;
+                        }
                     }
 
                     int mixedSample;
@@ -318,7 +331,7 @@ namespace SP48
                     }
                     else
                     {
-                        mixedSample = sampleTone + sampleNoise;
+                        mixedSample = this._toneSignalOn ? sampleTone : sampleNoise;
                     }
 
                     if(mixedSample == 0) 
@@ -620,16 +633,19 @@ namespace SP48
         /// </summary>
         private void NewFrame(object sender, EventArgs e)
         {
-            while(this._nextReadPos < this._nextWritePos)
+            lock(this._queueLock)
             {
-                this.ExecuteInstruction();
-                this._nextReadPos++;
-            }
+                while(this._nextReadPos < this._nextWritePos)
+                {
+                    this.ExecuteInstruction();
+                    this._nextReadPos++;
+                }
 
-            this._instructionQueue = new AYInstructionQueueEntry[2000];
-            this._nextWritePos = 0;
-            this._nextReadPos = 0;
-            this._currentSampleNumber = 0;
+                this._instructionQueue = new AYInstructionQueueEntry[2000];
+                this._nextWritePos = 0;
+                this._nextReadPos = 0;
+                this._currentSampleNumber = 0;
+            }
         }
 
         /// <summary>

@@ -120,6 +120,22 @@ namespace SP48.Tests
             Assert.Equal(ends, s[51 * 2], 5);
         }
 
+        [Theory]
+        [InlineData(2000)]
+        [InlineData(2001)]
+        public void AFrameOfMoreWritesThanTheQueueHoldsPlaysThemAll(int instructions)
+        {
+            AYController ay = NewAY();
+            // Power-on leaves channel A ten instructions; a tone period write is one more, the amplitude write last two.
+            for (int n = 0; n < instructions - 12; n++)
+            {
+                Set(ay, 0, n & 0xFF);
+            }
+
+            Set(ay, 8, 0x0F);
+            Assert.Equal(0.4f, System.Math.Abs(Samples(ay.Channels[0], 1)[0]), 5);
+        }
+
         [Fact]
         public void BeeperSamplesFollowBit4AtTheirTimeInTheFrame()
         {
