@@ -191,8 +191,11 @@ namespace SP48
 
         public void HandlePort7FFDPlus2A(int value)
         {
-            _memory.Section3BankIndex = value & 7;
-            _lastMemorySection3Bank = _memory.Section3BankIndex;
+            _lastMemorySection3Bank = value & 7;
+            if (_memory.Plus2APagingMode == 0)
+            {
+                _memory.Section3BankIndex = _lastMemorySection3Bank;
+            }
 
             if (BitOps.CheckBit(value, 3))
             {
