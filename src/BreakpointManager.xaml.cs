@@ -375,11 +375,14 @@ namespace SP48
         {
             TextBox txt = e.EditingElement as TextBox;
             BreakpointRow br = e.Row.DataContext as BreakpointRow;
-            int? newAddress = Conversions.StringToInteger(txt.Text, _displayHex, 0, 65535);
+            int? newAddress = e.EditAction == DataGridEditAction.Cancel ? br.Address : Conversions.StringToInteger(txt.Text, _displayHex, 0, 65535) ?? br.Address;
             if (newAddress != null)
             {
                 _breakpoints.Active[newAddress.Value] = true;
                 _breakpoints.Index[newAddress.Value] = br.RowIndex;
+                _breakpoints.FetchBreakpoint[newAddress.Value] = br.FetchBreakpoint;
+                _breakpoints.ReadBreakpoint[newAddress.Value] = br.ReadBreakpoint;
+                _breakpoints.WriteBreakpoint[newAddress.Value] = br.WriteBreakpoint;
             }
 
             RefreshBreakpoints();

@@ -80,7 +80,7 @@ namespace SP48
         {
             _renderer = new ScreenRenderer(_controller.Memory, _controller.TStateCounter, _controller.Hardware, _controller.ULAplus,
                 _userSettings.VisibleBorderWidth, () => _controller.OutPort.BorderColour);
-            CreateBitmap(ScreenPalettes.Spectrum);
+            CreateBitmap(_controller.ULAplus.Active && _controller.ULAplus.Toggle ? ScreenPalettes.ULAplus : ScreenPalettes.Spectrum);
             if (_userSettings.ULAplusToggle)
             {
                 _controller.ULAplus.ULAplusActivated += (s, args) => Dispatcher.InvokeAsync(() => CreateBitmap(ScreenPalettes.ULAplus));

@@ -75,21 +75,22 @@ namespace SP48
             }
             else
             {
-                var selectedTrainer = (Trainer)e.RemovedItems[0];
-
-                selectedTrainer.IsActive = false;
-
-                // restore original poke values
-                for (int index = 0; index < selectedTrainer.Pokes.Count; index++)
+                foreach (Trainer selectedTrainer in e.RemovedItems)
                 {
-                    if (BitOps.CheckBit(selectedTrainer.Pokes[index].MemoryBank, 3))
+                    selectedTrainer.IsActive = false;
+
+                    // restore original poke values
+                    for (int index = 0; index < selectedTrainer.Pokes.Count; index++)
                     {
-                        _memory.WriteByte(selectedTrainer.Pokes[index].Address, selectedTrainer.Pokes[index].OriginalValue);
-                    }
-                    else
-                    {
-                        _memory.WriteByteToRAMBank(selectedTrainer.Pokes[index].MemoryBank & 0x07,
-                            selectedTrainer.Pokes[index].Address, selectedTrainer.Pokes[index].OriginalValue);
+                        if (BitOps.CheckBit(selectedTrainer.Pokes[index].MemoryBank, 3))
+                        {
+                            _memory.WriteByte(selectedTrainer.Pokes[index].Address, selectedTrainer.Pokes[index].OriginalValue);
+                        }
+                        else
+                        {
+                            _memory.WriteByteToRAMBank(selectedTrainer.Pokes[index].MemoryBank & 0x07,
+                                selectedTrainer.Pokes[index].Address, selectedTrainer.Pokes[index].OriginalValue);
+                        }
                     }
                 }
                 // if no active trainer, then disable clear button

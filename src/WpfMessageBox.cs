@@ -73,6 +73,7 @@ namespace SP48
             SetVisibilityOfButtons(button);
             SetImageOfMessageBox(image);
 
+            _result = button == MessageBoxButton.YesNo ? MessageBoxResult.No : MessageBoxResult.Cancel;
             _messageBox.ShowDialog();
 
             return _result;
