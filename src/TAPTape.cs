@@ -18,7 +18,7 @@ namespace SP48
             do
             {
                 _blockLength = _fileContent[_fileContentIndex] + (256 * _fileContent[_fileContentIndex + 1]);
-                UpdateTapeListing(_blockLength, _fileContentIndex, DataIndexAdjustment, _tapeListingIndex, Signals.Count);
+                if (!UpdateTapeListing(_blockLength, _fileContentIndex, DataIndexAdjustment, _tapeListingIndex, Signals.Count)) return;
                 _tapeListingIndex++;
 
                 if (_blockLength == 19) ApplyLeaderAndSyncPulses(HeaderLeaderPulses, LeaderPulseLength, FirstSyncPulseLength, SecondSyncPulseLength);

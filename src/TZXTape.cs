@@ -42,14 +42,14 @@ namespace SP48
 
                         if (_blockLength == 19)
                         {
-                            UpdateTapeListing(_blockLength, _fileContentIndex, 2, _tapeListingIndex, Signals.Count);
+                            if (!UpdateTapeListing(_blockLength, _fileContentIndex, 2, _tapeListingIndex, Signals.Count)) return;
                             _tapeListingIndex++;
 
                             ApplyLeaderAndSyncPulses(HeaderLeaderPulses, LeaderPulseLength, FirstSyncPulseLength, SecondSyncPulseLength);
                         }
                         else
                         {
-                            UpdateTapeListing(_blockLength, _fileContentIndex, 2, _tapeListingIndex, Signals.Count);
+                            if (!UpdateTapeListing(_blockLength, _fileContentIndex, 2, _tapeListingIndex, Signals.Count)) return;
                             _tapeListingIndex++;
 
                             ApplyLeaderAndSyncPulses(DataLeaderPulses, LeaderPulseLength, FirstSyncPulseLength, SecondSyncPulseLength);
@@ -76,7 +76,7 @@ namespace SP48
                         pauseDuration = GetWord(13);
                         _blockLength = GetLongWord(15);
 
-                        UpdateTapeListing(_blockLength, _fileContentIndex, 16, _tapeListingIndex, Signals.Count);
+                        if (!UpdateTapeListing(_blockLength, _fileContentIndex, 16, _tapeListingIndex, Signals.Count)) return;
                         _tapeListingIndex++;
 
                         ApplyLeaderAndSyncPulses(pilotPulses, pilotLength, firstSyncLength, secondSyncLength);

@@ -34,7 +34,7 @@ namespace SP48
 
         protected bool UpdateTapeListing(int blockLength, int fileContentIndex, int dataIndexAdjustment, int tapeListingIndex, int signalIndex)
         {
-            if (fileContentIndex + blockLength > _fileContent.Length)
+            if (fileContentIndex + dataIndexAdjustment + 2 + blockLength > _fileContent.Length)
             {
                 FileError();
                 return false;

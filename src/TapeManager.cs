@@ -144,9 +144,14 @@ namespace SP48
                 {
                     _tape = new PZXTape(TapeContent);
                 }
+                else
+                {
+                    _tape = new TAPTape(new byte[0]);
+                }
 
                 if (_tape.TapeListing.Count == 0)
                 {
+                    IsOpening = false;
                     NewTape();
                     return false;
                 }
