@@ -331,8 +331,8 @@ namespace SP48
         /// <param name="inputValue">Input value.</param>
         public void ReceiveCommand(byte inputValue)
         {
-            // If busy input value is ignored.
-            if(this._busyStatus == 0)
+            // If busy input value is ignored, but for a force interrupt.
+            if(this._busyStatus == 0 || (inputValue & 0xF0) == 0xD0)
             { 
                 if((inputValue & 0xF0) == 0x00) // 0000 xxxx
                 {

@@ -41,17 +41,17 @@ namespace SP48
 
         public static byte[] ReadBinaryFile(string file)
         {
-            FileStream filestream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            long filesize = filestream.Length;
-            byte[] filedata = new byte[filesize];
-            for (int i = 0; i < filesize; i++)
+            using (FileStream filestream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                filedata[i] = (byte)filestream.ReadByte();
+                long filesize = filestream.Length;
+                byte[] filedata = new byte[filesize];
+                for (int i = 0; i < filesize; i++)
+                {
+                    filedata[i] = (byte)filestream.ReadByte();
+                }
+
+                return filedata;
             }
-
-            filestream.Dispose();
-
-            return filedata;
         }
 
         public static bool FileExist(string file)
@@ -119,14 +119,14 @@ namespace SP48
 
         public static void Savefile(string file, byte[] filedata)
         {
-            FileStream filestream = new FileStream(file, FileMode.Create);
-            long length = filedata.Length;
-            for (int i = 0; i < length; i++)
+            using (FileStream filestream = new FileStream(file, FileMode.Create))
             {
-                filestream.WriteByte(filedata[i]);
+                long length = filedata.Length;
+                for (int i = 0; i < length; i++)
+                {
+                    filestream.WriteByte(filedata[i]);
+                }
             }
-
-            filestream.Dispose();
         }
 
         public static void Savefile(string file, string[] filedata)

@@ -520,7 +520,7 @@ namespace SP48
             if (x < JoystickMidPoint - JoyStickMargin)
             {
                 HandleKeyDown(left, false);
-                in31 = 0b0010;
+                in31 = in31 | 0b0010;
             }
 
             if (y < JoystickMidPoint - JoyStickMargin)

@@ -428,7 +428,7 @@ namespace SP48
         public void WriteDouble(int position, int value)
         {
             WriteByte(position, (byte)SP48.BitOps.LowByte(value));
-            WriteByte(position + 1, (byte)SP48.BitOps.HighByte(value));
+            WriteByte((position + 1) & 0xFFFF, (byte)SP48.BitOps.HighByte(value));
         }
 
         public int WriteDataBlock(byte[] dataBlock, int startAddress)
