@@ -32,7 +32,7 @@ namespace SP48
                 "B  " + ByteText(z80.B) + "    C  " + ByteText(z80.C) + "      B' " + ByteText(z80.BPrime) + "    C' " + ByteText(z80.CPrime) + "\n" +
                 "D  " + ByteText(z80.D) + "    E  " + ByteText(z80.E) + "      D' " + ByteText(z80.DPrime) + "    E' " + ByteText(z80.EPrime) + "\n" +
                 "H  " + ByteText(z80.H) + "    L  " + ByteText(z80.L) + "      H' " + ByteText(z80.HPrime) + "    L' " + ByteText(z80.LPrime) + "\n\n" +
-                "IX " + WordText(z80.IX) + "  IY " + WordText(z80.I2 * 256 + z80.Y) + "\n" +
+                "IX " + WordText(z80.IX) + "  IY " + WordText(z80.IY) + "\n" +
                 "SP " + WordText(z80.SP) + "  PC " + WordText(z80.PC) + "\n" +
                 "I  " + ByteText(z80.I) + "    R  " + ByteText(z80.R) + "\n\n" +
                 "IFF1 " + (z80.IFF1 ? 1 : 0) + "  IFF2 " + (z80.IFF2 ? 1 : 0) + "  IM " + z80.InterruptMode + "\n\n" +

@@ -53,10 +53,10 @@ namespace SP48
             _z80.D = _snapshotArray[12];
             _z80.C = _snapshotArray[13];
             _z80.B = _snapshotArray[14];
-            _z80.Y = _snapshotArray[15];
-            _z80.I2 = _snapshotArray[16];
-            _z80.X = _snapshotArray[17];
-            _z80.I1 = _snapshotArray[18];
+            _z80.IYL = _snapshotArray[15];
+            _z80.IYH = _snapshotArray[16];
+            _z80.IXL = _snapshotArray[17];
+            _z80.IXH = _snapshotArray[18];
 
             if (BitOps.CheckBit(_snapshotArray[19], 2))
             {

@@ -73,10 +73,10 @@ namespace SP48
                         _z80.HPrime = _snapshotArray[offset + 15];
                         _z80.LPrime = _snapshotArray[offset + 14];
 
-                        _z80.I1 = _snapshotArray[offset + 17];
-                        _z80.X = _snapshotArray[offset + 16];
-                        _z80.I2 = _snapshotArray[offset + 19];
-                        _z80.Y = _snapshotArray[offset + 18];
+                        _z80.IXH = _snapshotArray[offset + 17];
+                        _z80.IXL = _snapshotArray[offset + 16];
+                        _z80.IYH = _snapshotArray[offset + 19];
+                        _z80.IYL = _snapshotArray[offset + 18];
                         _z80.SP = _snapshotArray[offset + 20] + 256 * _snapshotArray[offset + 21];
                         _z80.PC = _snapshotArray[offset + 22] + 256 * _snapshotArray[offset + 23];
                         _z80.I = _snapshotArray[offset + 24];

@@ -30,7 +30,7 @@ namespace SP48
             {
                 if (tapeManager.CurrentTapePosition > tapeManager.NextBlock.StartPosition - 10)
                 {
-                    int startOfData = 256 * z80.I1 + z80.X;
+                    int startOfData = 256 * z80.IXH + z80.IXL;
                     int lengthOfData = 256 * z80.D + z80.E;
 
                     int initialParity = z80.APrime;
@@ -62,8 +62,8 @@ namespace SP48
 
                         if (tapeManager.NextBlock.BlockContent.Length >= 2)
                         {
-                            z80.I1 = (startOfData + tapeManager.NextBlock.BlockContent.Length + 1) / 256;
-                            z80.X = (startOfData + tapeManager.NextBlock.BlockContent.Length + 1) - (256 * z80.I1);
+                            z80.IXH = (startOfData + tapeManager.NextBlock.BlockContent.Length + 1) / 256;
+                            z80.IXL = (startOfData + tapeManager.NextBlock.BlockContent.Length + 1) - (256 * z80.IXH);
 
                             z80.D = (lengthOfData - (tapeManager.NextBlock.BlockContent.Length + 1)) / 256;
                             z80.E = lengthOfData - (tapeManager.NextBlock.BlockContent.Length + 1) - (256 * z80.D);
@@ -94,8 +94,8 @@ namespace SP48
 
                         UpdateFlags(checkSum);
 
-                        z80.I1 = (startOfData + lengthOfData) / 256;
-                        z80.X = (startOfData + lengthOfData) - (256 * z80.I1);
+                        z80.IXH = (startOfData + lengthOfData) / 256;
+                        z80.IXL = (startOfData + lengthOfData) - (256 * z80.IXH);
                         z80.D = 0x00;
                         z80.E = 0x00;
 
@@ -110,8 +110,8 @@ namespace SP48
 
                         UpdateFlags(0x00);
 
-                        z80.I1 = resultLocation / 256;
-                        z80.X = resultLocation - (256 * z80.I1);
+                        z80.IXH = resultLocation / 256;
+                        z80.IXL = resultLocation - (256 * z80.IXH);
                         z80.D = 0x00;
                         z80.E = 0x00;
                     }

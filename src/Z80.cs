@@ -75,10 +75,10 @@ namespace SP48
         public int LPrime { get; set; }
         public int I { get; set; }
         public int R { get { return _r; } set { _r = value & 0xFF; } }
-        public int X { get { return _ix & 0xFF; } set { _ix = (_ix & 0xFF00) | (value & 0xFF); } }
-        public int I1 { get { return _ix >> 8; } set { _ix = (_ix & 0xFF) | ((value & 0xFF) << 8); } }
-        public int Y { get { return _iy & 0xFF; } set { _iy = (_iy & 0xFF00) | (value & 0xFF); } }
-        public int I2 { get { return _iy >> 8; } set { _iy = (_iy & 0xFF) | ((value & 0xFF) << 8); } }
+        public int IXL { get { return _ix & 0xFF; } set { _ix = (_ix & 0xFF00) | (value & 0xFF); } }
+        public int IXH { get { return _ix >> 8; } set { _ix = (_ix & 0xFF) | ((value & 0xFF) << 8); } }
+        public int IYL { get { return _iy & 0xFF; } set { _iy = (_iy & 0xFF00) | (value & 0xFF); } }
+        public int IYH { get { return _iy >> 8; } set { _iy = (_iy & 0xFF) | ((value & 0xFF) << 8); } }
         public int SP { get; set; }
         public int PC { get; set; }
         public bool IFF1 { get; set; }

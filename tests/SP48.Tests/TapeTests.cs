@@ -129,12 +129,12 @@ namespace SP48.Tests
             var memory = new Memory(0, new string[5]);
             var z80 = NewZ80(memory);
 
-            (z80.PC, z80.APrime, z80.I1, z80.X, z80.D, z80.E) = (0x056A, 0x00, 0x80, 0x00, 0, 17);
+            (z80.PC, z80.APrime, z80.IXH, z80.IXL, z80.D, z80.E) = (0x056A, 0x00, 0x80, 0x00, 0, 17);
             Assert.Equal(0, TapeFlashLoader.FlashLoad(z80, memory, manager));
             Assert.Equal(Header.Skip(1).Take(17), Read(memory, 0x8000, 17));
             Assert.Equal((0, 1, 0, 0x8011, 0, 0x05E2), (z80.A, z80.CarryFlag, z80.ZeroFlag, z80.IX, z80.DE, z80.PC));
 
-            (z80.PC, z80.APrime, z80.I1, z80.X, z80.D, z80.E) = (0x056A, 0xFF, 0x90, 0x00, 0, 3);
+            (z80.PC, z80.APrime, z80.IXH, z80.IXL, z80.D, z80.E) = (0x056A, 0xFF, 0x90, 0x00, 0, 3);
             Assert.Equal(1, TapeFlashLoader.FlashLoad(z80, memory, manager));
             Assert.Equal(new byte[] { 1, 2, 3 }, Read(memory, 0x9000, 3));
             Assert.Equal((0, 1, 0, 0x9003, 0, 0x05E2), (z80.A, z80.CarryFlag, z80.ZeroFlag, z80.IX, z80.DE, z80.PC));
@@ -150,7 +150,7 @@ namespace SP48.Tests
             var memory = new Memory(0, new string[5]);
             var z80 = NewZ80(memory);
 
-            (z80.PC, z80.APrime, z80.I1, z80.X, z80.D, z80.E) = (0x056A, 0xFF, 0x80, 0x00, 0, length);
+            (z80.PC, z80.APrime, z80.IXH, z80.IXL, z80.D, z80.E) = (0x056A, 0xFF, 0x80, 0x00, 0, length);
             Assert.Equal(0, TapeFlashLoader.FlashLoad(z80, memory, manager));
             Assert.Equal(new byte[] { 1, 2, 3, 0 }.Take(loaded).Concat(new byte[4 - loaded]), Read(memory, 0x8000, 4));
             Assert.Equal((a, 0, 0, ix, de, 0x05E2), (z80.A, z80.CarryFlag, z80.ZeroFlag, z80.IX, z80.DE, z80.PC));
@@ -163,7 +163,7 @@ namespace SP48.Tests
             var memory = new Memory(0, new string[5]);
             memory.WriteDataBlock(new byte[] { 1, 2, 3 }, 0x8000);
             var z80 = NewZ80(memory);
-            (z80.A, z80.I1, z80.X, z80.D, z80.E) = (0xFF, 0x80, 0x00, 0, 3);
+            (z80.A, z80.IXH, z80.IXL, z80.D, z80.E) = (0xFF, 0x80, 0x00, 0, 3);
 
             Assert.True(TapeSaver.ProcessTapeBlock(memory, z80, manager));
             Assert.True(TapeSaver.ProcessTapeBlock(memory, z80, manager));
