@@ -179,7 +179,7 @@ namespace SP48
 
                     case 253:
 
-                        if (portNumber == 65533 && ((_hardwareMode > 0) || _userSettings.AY48KToggle))
+                        if (portNumber == 65533 && ((_hardwareMode > (int)HardwareType.Spectrum48) || _userSettings.AY48KToggle))
                         {
                             data = _aYController.Read();
                             function = "AY register";
@@ -188,12 +188,12 @@ namespace SP48
                         {
                             Console.WriteLine("Motor request");
                         }
-                        else if (portNumber == 12285 && _hardwareMode == 4)
+                        else if (portNumber == 12285 && _hardwareMode == (int)HardwareType.SpectrumPlus3)
                         {
                             data = _plus3Disk.MainStatusRegister();
                             function = "+3 Disk main status";
                         }
-                        else if (portNumber == 16381 && _hardwareMode == 4)
+                        else if (portNumber == 16381 && _hardwareMode == (int)HardwareType.SpectrumPlus3)
                         {
                             data = _plus3Disk.ReturnOutput();
                             function = "+3 Disk return result";
@@ -576,7 +576,7 @@ namespace SP48
             // https://worldofspectrum.org/forums/discussion/20142/emulating-the-infamous-floating-bus
             int floatingPortData;
 
-            if (_hardwareMode > 2)
+            if (_hardwareMode > (int)HardwareType.SpectrumPlus2)
             {
                 // In +2A and +3 floating bus can only be read using lower bits of the port number
                 if (_memory.DisableMemoryPaging || (portNumber & 0x0FFD) != portNumber)
@@ -611,7 +611,7 @@ namespace SP48
                 {
                     case 0:
                         floatingPortData = GetPixelByte(0);
-                        if (_hardwareMode > 2)
+                        if (_hardwareMode > (int)HardwareType.SpectrumPlus2)
                         {
                             floatingPortData = floatingPortData | 1;
                         }
@@ -620,7 +620,7 @@ namespace SP48
 
                     case 1:
                         floatingPortData = GetAttributeByte(0);
-                        if (_hardwareMode > 2)
+                        if (_hardwareMode > (int)HardwareType.SpectrumPlus2)
                         {
                             floatingPortData = floatingPortData | 1;
                         }
@@ -629,7 +629,7 @@ namespace SP48
 
                     case 2:
                         floatingPortData = GetPixelByte(1);
-                        if (_hardwareMode > 2)
+                        if (_hardwareMode > (int)HardwareType.SpectrumPlus2)
                         {
                             floatingPortData = floatingPortData | 1;
                         }
@@ -638,7 +638,7 @@ namespace SP48
 
                     case 3:
                         floatingPortData = GetAttributeByte(1);
-                        if (_hardwareMode > 2)
+                        if (_hardwareMode > (int)HardwareType.SpectrumPlus2)
                         {
                             floatingPortData = floatingPortData | 1;
                         }
@@ -646,7 +646,7 @@ namespace SP48
                         break;
                     default:
 
-                        if (_hardwareMode > 2)
+                        if (_hardwareMode > (int)HardwareType.SpectrumPlus2)
                         {
                             floatingPortData = _memory.LatestContendedReadWrite | 1;
                         }
@@ -660,7 +660,7 @@ namespace SP48
             }
             else
             {
-                if (_hardwareMode > 2)
+                if (_hardwareMode > (int)HardwareType.SpectrumPlus2)
                 {
                     floatingPortData = _memory.LatestContendedReadWrite | 1;
                 }

@@ -87,7 +87,7 @@ namespace SP48
                 _controller.ULAplus.ULAplusDeActivated += (s, args) => Dispatcher.InvokeAsync(() => CreateBitmap(ScreenPalettes.Spectrum));
             }
 
-            for (int mode = 0; mode <= 4; mode++)
+            for (int mode = (int)HardwareType.Spectrum48; mode <= (int)HardwareType.SpectrumPlus3; mode++)
             {
                 ((MenuItem)FindName("mnuHardware" + mode)).IsChecked = mode == _userSettings.HWMode;
             }

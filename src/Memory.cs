@@ -154,9 +154,9 @@ namespace SP48
 
         public bool In48KBasicMode()
         {
-            if (_HardwareMode == 0 ||        // 48K Mode
-                (_HardwareMode == 1 && RomBankIndex == 1) ||
-                (_HardwareMode == 2 && RomBankIndex == 1) ||
+            if (_HardwareMode == (int)HardwareType.Spectrum48 ||        // 48K Mode
+                (_HardwareMode == (int)HardwareType.Spectrum128 && RomBankIndex == 1) ||
+                (_HardwareMode == (int)HardwareType.SpectrumPlus2 && RomBankIndex == 1) ||
                 (RomBankIndex == 3 && Plus2APagingMode == 0))
             {
                 return true;

@@ -51,28 +51,28 @@ namespace SP48
             string function = string.Empty;
 
             if (((port & 32770) == 0) && !_memory.DisableMemoryPaging
-                && ((_userSettings.HWMode == 1) || (_userSettings.HWMode == 2)))
+                && ((_userSettings.HWMode == (int)HardwareType.Spectrum128) || (_userSettings.HWMode == (int)HardwareType.SpectrumPlus2)))
             {
                 //128K OUT PORT
                 function = "Memory paging";
                 HandlePort7FFD128K(value);
             }
             else if (((port & 49154) == 16384) && !_memory.DisableMemoryPaging
-                && ((_userSettings.HWMode == 3) || (_userSettings.HWMode == 4)))
+                && ((_userSettings.HWMode == (int)HardwareType.SpectrumPlus2A) || (_userSettings.HWMode == (int)HardwareType.SpectrumPlus3)))
             {
                 //+2A and +3
                 function = "Memory paging";
                 HandlePort7FFDPlus2A(value);
             }
             else if ((port & 61442) == 4096 && (!_memory.DisableMemoryPaging)
-                && ((_userSettings.HWMode == 3) || (_userSettings.HWMode == 4)))
+                && ((_userSettings.HWMode == (int)HardwareType.SpectrumPlus2A) || (_userSettings.HWMode == (int)HardwareType.SpectrumPlus3)))
             {
                 //+3
                 function = "+3 Memory paging";
                 HandlePort1FFDPlus2A(value);
             }
             else if ((port & 49154) == 49152
-                && ((_userSettings.HWMode > 0) || _userSettings.AY48KToggle)) //128K, +2, +2A, +3
+                && ((_userSettings.HWMode > (int)HardwareType.Spectrum48) || _userSettings.AY48KToggle)) //128K, +2, +2A, +3
             {
                 function = "AY Select register";
                 _aYController.SelectRegister((byte)value);
@@ -93,7 +93,7 @@ namespace SP48
                 function = "ULAplus Set register";
                 _uLAplus.SetRegister((byte)value);
             }
-            else if (port == 16381 & _userSettings.HWMode == 4)
+            else if (port == 16381 & _userSettings.HWMode == (int)HardwareType.SpectrumPlus3)
             {
                 function = "+3 Disk command";
                 _plus3Disk.ReceiveInput(value);

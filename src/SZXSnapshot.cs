@@ -100,7 +100,7 @@ namespace SP48
                         _outPort.BorderColour = _snapshotArray[offset];
                         byte port7ffd = _snapshotArray[offset + 1];
                         byte port1ffd = _snapshotArray[offset + 2];
-                        if ((HardwareMode() == 1) || (HardwareMode() == 2)) ArrangeMemoryBanks128(port7ffd);
+                        if ((HardwareMode() == (int)HardwareType.Spectrum128) || (HardwareMode() == (int)HardwareType.SpectrumPlus2)) ArrangeMemoryBanks128(port7ffd);
                         else ArrangeMemoryBanksPlus2A(port1ffd, port7ffd);
 
                         // Don't bother setting AY sound device or chroffset

@@ -49,34 +49,34 @@ namespace SP48
 
             switch (_userSettings.HWMode)
             {
-                case 0:
+                case (int)HardwareType.Spectrum48:
                     if ((address >= 0x4000) && (address <= 0x7fff))
                     {
                         contentionDelay = CalculateDelayULA();
                     }
                     break;
-                case 1:
+                case (int)HardwareType.Spectrum128:
                     if (((address >= 0x4000) && (address <= 0x7fff))
                         || ((address >= 0xc000) && (address <= 0xffff) && (BitOps.CheckBit(memorySection3BankIndex, 0))))
                     {
                         contentionDelay = CalculateDelayULA();
                     }
                     break;
-                case 2:
+                case (int)HardwareType.SpectrumPlus2:
                     if (((address >= 0x4000) && (address <= 0x7fff))
                         || ((address >= 0xc000) && (address <= 0xffff) && (BitOps.CheckBit(memorySection3BankIndex, 0))))
                     {
                         contentionDelay = CalculateDelayULA();
                     }
                     break;
-                case 3:
+                case (int)HardwareType.SpectrumPlus2A:
                     if (((address >= 0x4000) && (address <= 0x7fff))
                         || ((address >= 0xc000) && (address <= 0xffff) && (memorySection3BankIndex >= 4)))
                     {
                         contentionDelay = CalculateDelayAmstrad();
                     }
                     break;
-                case 4:
+                case (int)HardwareType.SpectrumPlus3:
                     if (((address >= 0x4000) && (address <= 0x7fff))
                         || ((address >= 0xc000) && (address <= 0xffff) && (memorySection3BankIndex >= 4)))
                     {
@@ -194,7 +194,7 @@ namespace SP48
             {
                 switch (_userSettings.HWMode)
                 {
-                    case 0:
+                    case (int)HardwareType.Spectrum48:
                         if ((portNumber >= 0x4000) && (portNumber <= 0x7fff))
                         {
                             AddPeriods(CalculateDelayULA() + 1);
@@ -207,7 +207,7 @@ namespace SP48
                             AddPeriods(4);
                         }
                         break;
-                    case 1:
+                    case (int)HardwareType.Spectrum128:
                         if (((portNumber >= 0x4000) && (portNumber <= 0x7fff))
                             || ((portNumber >= 0xc000) && (portNumber <= 0xffff) && (BitOps.CheckBit(memorySection3BankIndex, 0))))
                         {
@@ -221,7 +221,7 @@ namespace SP48
                             AddPeriods(4);
                         }
                         break;
-                    case 2:
+                    case (int)HardwareType.SpectrumPlus2:
                         if (((portNumber >= 0x4000) && (portNumber <= 0x7fff))
                             || ((portNumber >= 0xc000) && (portNumber <= 0xffff) && (BitOps.CheckBit(memorySection3BankIndex, 0))))
                         {
@@ -235,10 +235,10 @@ namespace SP48
                             AddPeriods(4);
                         }
                         break;
-                    case 3:
+                    case (int)HardwareType.SpectrumPlus2A:
                         AddPeriods(4);
                         break;
-                    case 4:
+                    case (int)HardwareType.SpectrumPlus3:
                         AddPeriods(4);
                         break;
                 }
@@ -247,7 +247,7 @@ namespace SP48
             {
                 switch (_userSettings.HWMode)
                 {
-                    case 0:
+                    case (int)HardwareType.Spectrum48:
                         if ((portNumber >= 0x4000) && (portNumber <= 0x7fff))
                         {
                             AddPeriods(CalculateDelayULA() + 1);
@@ -259,7 +259,7 @@ namespace SP48
                             AddPeriods(CalculateDelayULA() + 3);
                         }
                         break;
-                    case 1:
+                    case (int)HardwareType.Spectrum128:
                         if (((portNumber >= 0x4000) && (portNumber <= 0x7fff))
                             || ((portNumber >= 0xc000) && (portNumber <= 0xffff) && (BitOps.CheckBit(memorySection3BankIndex, 0))))
                         {
@@ -272,7 +272,7 @@ namespace SP48
                             AddPeriods(CalculateDelayULA() + 3);
                         }
                         break;
-                    case 2:
+                    case (int)HardwareType.SpectrumPlus2:
                         if (((portNumber >= 0x4000) && (portNumber <= 0x7fff))
                             || ((portNumber >= 0xc000) && (portNumber <= 0xffff) && (BitOps.CheckBit(memorySection3BankIndex, 0))))
                         {
@@ -285,10 +285,10 @@ namespace SP48
                             AddPeriods(CalculateDelayULA() + 3);
                         }
                         break;
-                    case 3:
+                    case (int)HardwareType.SpectrumPlus2A:
                         AddPeriods(4);
                         break;
-                    case 4:
+                    case (int)HardwareType.SpectrumPlus3:
                         AddPeriods(4);
                         break;
                 }

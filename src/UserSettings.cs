@@ -50,7 +50,7 @@ namespace SP48
         {
             get
             {
-                if (HWMode >= 3)
+                if (HWMode >= (int)HardwareType.SpectrumPlus2A)
                 {
                     return 0;
                 }

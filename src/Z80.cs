@@ -1107,7 +1107,7 @@ namespace SP48
         // Internal 1 T-state cycles with the address on the bus: contended on the ULA machines, not on the +2A/+3.
         private void Internal(int address, int count)
         {
-            if (_memory.HardwareMode >= 3)
+            if (_memory.HardwareMode >= (int)HardwareType.SpectrumPlus2A)
             {
                 _tStateCounter.AddPeriods(count);
                 return;
