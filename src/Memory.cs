@@ -28,7 +28,7 @@ namespace SP48
         private readonly string[][] RAMBankInstructions; //banks 0 to 7 of RAM instructions each held in an array of strings
         private readonly string[][] ROMBankInstructions; //5x16K banks 
 
-        private int _HardwareMode;
+        private int _hardwareMode;
 
         private readonly string[] ROMFileNames; //array of rom file names that are loaded from the ROM folder
 
@@ -50,7 +50,7 @@ namespace SP48
 
             for (var i = 0; i < 5; i++) //create new sections of memory banks
             {
-                ROMBank[i] = new byte[16384];
+                ROMBank[i] = new byte[MemoryBankSize];
             }
 
             for (var i = 0; i < 5; i++) //load ROM images from file
@@ -66,8 +66,8 @@ namespace SP48
 
             for (var i = 0; i < 5; i++)
             {
-                ROMBankSymbols[i] = new string[0x4000];
-                for (var j = 0; j < 0x4000; j++)
+                ROMBankSymbols[i] = new string[MemoryBankSize];
+                for (var j = 0; j < MemoryBankSize; j++)
                 {
                     ROMBankSymbols[i][j] = string.Empty;
                 }
@@ -82,11 +82,11 @@ namespace SP48
                         while (!streamReader.EndOfStream)
                         {
                             var text = streamReader.ReadLine();
-                            var firstSpace = text.IndexOf("\t");
+                            var firstTab = text.IndexOf("\t");
                             var length = text.Length;
-                            var symbol = text.Substring(0, firstSpace);
-                            var parseValue = int.Parse(text.Substring(length - 5, 4), NumberStyles.HexNumber);
-                            ROMBankSymbols[i][parseValue] = symbol;
+                            var symbol = text.Substring(0, firstTab);
+                            var address = int.Parse(text.Substring(length - 5, 4), NumberStyles.HexNumber);
+                            ROMBankSymbols[i][address] = symbol;
                         }
                     }
                 }
@@ -98,11 +98,11 @@ namespace SP48
 
             for (var i = 0; i < 8; i++)
             {
-                RAMBank[i] = new byte[16384];    //create new sections of memory banks
-                RAMBankSymbols[i] = new string[0x4000];
-                RAMBankInstructions[i] = new string[0x4000];
+                RAMBank[i] = new byte[MemoryBankSize];    //create new sections of memory banks
+                RAMBankSymbols[i] = new string[MemoryBankSize];
+                RAMBankInstructions[i] = new string[MemoryBankSize];
 
-                for (var j = 0; j < 0x4000; j++)
+                for (var j = 0; j < MemoryBankSize; j++)
                 {
                     RAMBankSymbols[i][j] = string.Empty;
                     RAMBankInstructions[i][j] = string.Empty;
@@ -113,9 +113,9 @@ namespace SP48
 
             for (var i = 0; i < 5; i++)
             {
-                ROMBankInstructions[i] = new string[0x4000];
+                ROMBankInstructions[i] = new string[MemoryBankSize];
 
-                for (var j = 0; j < 0x4000; j++)
+                for (var j = 0; j < MemoryBankSize; j++)
                 {
                     ROMBankInstructions[i][j] = string.Empty;
                 }
@@ -127,10 +127,10 @@ namespace SP48
 
         public int HardwareMode
         {
-            get { return _HardwareMode; }
+            get { return _hardwareMode; }
             set
             {
-                _HardwareMode = value;
+                _hardwareMode = value;
                 Section3BankIndex = 0;
                 ScreenBank = 5;
             }
@@ -154,9 +154,9 @@ namespace SP48
 
         public bool In48KBasicMode()
         {
-            if (_HardwareMode == (int)HardwareType.Spectrum48 ||        // 48K Mode
-                (_HardwareMode == (int)HardwareType.Spectrum128 && RomBankIndex == 1) ||
-                (_HardwareMode == (int)HardwareType.SpectrumPlus2 && RomBankIndex == 1) ||
+            if (_hardwareMode == (int)HardwareType.Spectrum48 ||        // 48K Mode
+                (_hardwareMode == (int)HardwareType.Spectrum128 && RomBankIndex == 1) ||
+                (_hardwareMode == (int)HardwareType.SpectrumPlus2 && RomBankIndex == 1) ||
                 (RomBankIndex == 3 && Plus2APagingMode == 0))
             {
                 return true;
@@ -173,10 +173,10 @@ namespace SP48
 
             for (var i = 0; i < 8; i++)    // Copy the 16K ram banks
             {
-                copiedMemory.RAMBank[i] = new byte[16384]; //create new sections of memory banks
-                Array.Copy(RAMBank[i], 0, copiedMemory.RAMBank[i], 0, 16384);
-                copiedMemory.RAMBankSymbols[i] = new string[0x4000];   // DeepCopy the RamBank symbols
-                Array.Copy(RAMBankSymbols[i], 0, copiedMemory.RAMBankSymbols[i], 0, 16384);  //no more to do here as ROM and instruction banks are readonly and can be left pointing to the originals
+                copiedMemory.RAMBank[i] = new byte[MemoryBankSize]; //create new sections of memory banks
+                Array.Copy(RAMBank[i], 0, copiedMemory.RAMBank[i], 0, MemoryBankSize);
+                copiedMemory.RAMBankSymbols[i] = new string[MemoryBankSize];   // DeepCopy the RamBank symbols
+                Array.Copy(RAMBankSymbols[i], 0, copiedMemory.RAMBankSymbols[i], 0, MemoryBankSize);  //no more to do here as ROM and instruction banks are readonly and can be left pointing to the originals
             }
 
             return copiedMemory;
@@ -200,25 +200,25 @@ namespace SP48
             {
                 value = RAMBank[Section1BankIndex][position - RAMSection1Start];
             }
-            else if (position < RAMSection3Start && _HardwareMode != -1)
+            else if (position < RAMSection3Start && _hardwareMode != -1)
             {
                 value = RAMBank[Section2BankIndex][position - RAMSection2Start];
             }
-            else if (position < RAMSection4Start && _HardwareMode != -1)
+            else if (position < RAMSection4Start && _hardwareMode != -1)
             {
                 value = RAMBank[Section3BankIndex][position - RAMSection3Start];
             }
-            else if (Plus2APagingMode == 0 && _HardwareMode != -1)
+            else if (Plus2APagingMode == 0 && _hardwareMode != -1)
             {
                 value = ROMBank[RomBankIndex][position - RAMSection4Start];
             }
-            else if (_HardwareMode != -1)
+            else if (_hardwareMode != -1)
             {
                 value = RAMBank[Section0BankIndex][position - RAMSection4Start];
             }
             else
             {
-                value = (byte)0xff;
+                value = 0xff;
             }
 
             if ((position >= RAMSection1Start && position <= RAMSection2Start-1) ||
@@ -239,19 +239,19 @@ namespace SP48
 
         public int ReadDouble(int position)
         {
-            return ( (ReadByte(position)) + (256 * ReadByte(position + 1)) );
+            return ReadByte(position) + 256 * ReadByte(position + 1);
         }
             
         public byte ReadByte(int position, int bank)
         {
-            var value = (byte)0;
-            if ((position >= 0 && position < 16384) && (bank == 5 || _HardwareMode != -1))
+            byte value;
+            if ((position >= 0 && position < MemoryBankSize) && (bank == 5 || _hardwareMode != -1))
             {
                 value = RAMBank[bank][position];
             }
             else
             {
-                value = (byte)0xff;
+                value = 0xff;
             }
             return value;
         }
@@ -427,8 +427,8 @@ namespace SP48
 
         public void WriteDouble(int position, int value)
         {
-            WriteByte(position, (byte)SP48.BitOps.LowByte(value));
-            WriteByte((position + 1) & 0xFFFF, (byte)SP48.BitOps.HighByte(value));
+            WriteByte(position, (byte)BitOps.LowByte(value));
+            WriteByte((position + 1) & 0xFFFF, (byte)BitOps.HighByte(value));
         }
 
         public int WriteDataBlock(byte[] dataBlock, int startAddress)
@@ -464,7 +464,7 @@ namespace SP48
 
         public void LoadBank(int bankIndex, byte[] arrayData, int startPos)
         {
-            for (var i = 0; i < 16384; i++)
+            for (var i = 0; i < MemoryBankSize; i++)
             {
                 RAMBank[bankIndex][i] = arrayData[startPos + i];
             }
@@ -472,7 +472,7 @@ namespace SP48
 
         public void LoadRam(byte[] arrayData, int offset)
         {
-            for (var i = 0; i < 49152; i++) //48K RAM
+            for (var i = 0; i < PagedRamSize; i++) //48K RAM
             {
                 WriteByte(RAMSection1Start + i, arrayData[i + offset]);
             }
@@ -484,11 +484,11 @@ namespace SP48
 
             if (Plus2APagingMode == 1)
             {
-                banks = "RAM " + Section0BankIndex + "";
+                banks = "RAM " + Section0BankIndex;
             }
             else if (RomBankIndex < 4)
             {
-                banks = "ROM " + RomBankIndex + "";
+                banks = "ROM " + RomBankIndex;
             }
             else if (RomBankIndex == 4)
             {
@@ -499,9 +499,9 @@ namespace SP48
                 banks = "Unknown ROM";
             }
 
-            banks = banks + "/RAM " + Section1BankIndex + "";
-            banks = banks + "/RAM " + Section2BankIndex + "";
-            banks = banks + "/RAM " + Section3BankIndex + "";
+            banks = banks + "/RAM " + Section1BankIndex;
+            banks = banks + "/RAM " + Section2BankIndex;
+            banks = banks + "/RAM " + Section3BankIndex;
             return banks;
         }
     }
