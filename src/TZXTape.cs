@@ -42,14 +42,14 @@ namespace SP48
 
                         if (_blockLength == 19)
                         {
-                            if (!UpdateTapeListing(_blockLength, _fileContentIndex, 2, _tapeListingIndex, Signals.Count)) return;
+                            if (!UpdateTapeListing(_blockLength, _fileContentIndex, DataIndexAdjustment, _tapeListingIndex, Signals.Count)) return;
                             _tapeListingIndex++;
 
                             ApplyLeaderAndSyncPulses(HeaderLeaderPulses, LeaderPulseLength, FirstSyncPulseLength, SecondSyncPulseLength);
                         }
                         else
                         {
-                            if (!UpdateTapeListing(_blockLength, _fileContentIndex, 2, _tapeListingIndex, Signals.Count)) return;
+                            if (!UpdateTapeListing(_blockLength, _fileContentIndex, DataIndexAdjustment, _tapeListingIndex, Signals.Count)) return;
                             _tapeListingIndex++;
 
                             ApplyLeaderAndSyncPulses(DataLeaderPulses, LeaderPulseLength, FirstSyncPulseLength, SecondSyncPulseLength);
@@ -97,8 +97,8 @@ namespace SP48
                         break;
 
                     case 0x13:
-                        int pilotLengths;
-                        for (pilotLengths = GetByte(0), pilotLength = 0; pilotLength < pilotLengths; pilotLength++)
+                        int numberOfPulses = GetByte(0);
+                        for (int pulse = 0; pulse < numberOfPulses; pulse++)
                         {
                             Signals.Add(new TapeSignal { NumberOfPulses = 1, PulseLength = GetWord(1) });
                             _fileContentIndex += 2;
@@ -128,8 +128,8 @@ namespace SP48
 
                         if (pauseDuration > 0) 
                         {
-                            Signals.Add(new TapeSignal { NumberOfPulses = 1, PulseLength = 3500 });
-                            Signals.Add(new TapeSignal { NumberOfPulses = 1, PulseLength = pauseDuration * 3500 - 3500, Pause = true});                         
+                            Signals.Add(new TapeSignal { NumberOfPulses = 1, PulseLength = TStatesPerMilliSecond });
+                            Signals.Add(new TapeSignal { NumberOfPulses = 1, PulseLength = pauseDuration * TStatesPerMilliSecond - TStatesPerMilliSecond, Pause = true});                         
                         }
                         else
                         {
@@ -181,9 +181,9 @@ namespace SP48
                         break;
 
                     case 0x35: // Custom info block
-                        int tempCustomInfoSignalLength = GetLongWord(16);
+                        int customInfoLength = GetLongWord(16);
 
-                        _fileContentIndex = _fileContentIndex + 16 + tempCustomInfoSignalLength + 4;
+                        _fileContentIndex = _fileContentIndex + 16 + customInfoLength + 4;
                         break;
 
                     case 0x5A:// Glue block (from TZX splicer)                       
@@ -204,8 +204,8 @@ namespace SP48
                 int textLength = _fileContent[_fileContentIndex];
                 for (int i = 0; i < textLength; i++)
                 {
-                    int tempvalue = _fileContent[_fileContentIndex + 1 + i];
-                    text += Convert.ToChar(tempvalue).ToString();
+                    int characterCode = _fileContent[_fileContentIndex + 1 + i];
+                    text += Convert.ToChar(characterCode).ToString();
                 }
 
                 TapeListing.Add(new TapeBlock

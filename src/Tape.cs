@@ -72,14 +72,14 @@ namespace SP48
                 var fileName = string.Empty;
                 for (int i = 0; i < 10; i++)
                 {
-                    int tempvalue = _fileContent[dataIndex + 4 + i];
-                    fileName += Convert.ToChar(tempvalue).ToString();
+                    int characterCode = _fileContent[dataIndex + 4 + i];
+                    fileName += Convert.ToChar(characterCode).ToString();
                 }
 
-                byte[] heCo = new byte[17];
+                byte[] headerContent = new byte[17];
                 for (int i = 0; i < 17; i++)
                 {
-                    heCo[i] = _fileContent[dataIndex + 3 + i];
+                    headerContent[i] = _fileContent[dataIndex + 3 + i];
                 }
 
                 int checkSum = _fileContent[dataIndex + 20];
@@ -91,7 +91,7 @@ namespace SP48
                     Type = itemBlockType,
                     StartPosition = signalIndex,
                     Index = tapeListingIndex,
-                    BlockContent = heCo,
+                    BlockContent = headerContent,
                     IsHeaderless = false,
                     Checksum = checkSum,
                     BlockTypeNum = 0
@@ -192,7 +192,7 @@ namespace SP48
 
         protected int GetLongWord(int offset)
         {
-            return (int)_fileContent[_fileContentIndex + offset] + (int)(256 * _fileContent[_fileContentIndex + 1 + offset]) + (int)(65536 * _fileContent[_fileContentIndex + 2 + offset]);
+            return _fileContent[_fileContentIndex + offset] + (256 * _fileContent[_fileContentIndex + 1 + offset]) + (65536 * _fileContent[_fileContentIndex + 2 + offset]);
         }
 
 
