@@ -19,8 +19,8 @@ namespace SP48
         {
             if (HardwareMode() == (int)HardwareType.Spectrum128)
             {
-                int bank5And7andPage = _snapshotArray[49181];
-                ArrangeMemoryBanks128(bank5And7andPage);
+                int port7ffd = _snapshotArray[49181];
+                ArrangeMemoryBanks128(port7ffd);
             }
 
             _memory.LoadRam(_snapshotArray, 27);

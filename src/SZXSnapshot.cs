@@ -48,10 +48,10 @@ namespace SP48
             do
             {
                 blockHeader = Encoding.ASCII.GetString(_snapshotArray, offset, 4);
-                int blockLength = (int)(_snapshotArray[offset + 4] +
-                                        (_snapshotArray[offset + 5] * 256) +
-                                        (_snapshotArray[offset + 6] * 65536) +
-                                        (_snapshotArray[offset + 7] * 16777216));
+                int blockLength = _snapshotArray[offset + 4] +
+                                  (_snapshotArray[offset + 5] * 256) +
+                                  (_snapshotArray[offset + 6] * 65536) +
+                                  (_snapshotArray[offset + 7] * 16777216);
                 offset += 8;
                 switch (blockHeader)
                 {
@@ -145,24 +145,24 @@ namespace SP48
                         byte flagsByte = _snapshotArray[offset];
                         byte memoryBank = _snapshotArray[offset + 2];
                         int length = blockLength - 3;
-                        byte[] tempByteContent = new byte[length];
+                        byte[] blockContent = new byte[length];
 
                         if (flagsByte == 1) //block compressed with zlib
                         {
-                            Array.Copy(_snapshotArray, offset + 3, tempByteContent, 0, length);
-                            byte[] testByteArray = decompress(tempByteContent);
-                            if (testByteArray == null)
+                            Array.Copy(_snapshotArray, offset + 3, blockContent, 0, length);
+                            byte[] decompressed = decompress(blockContent);
+                            if (decompressed == null)
                             {
                                 ValidFile = false; // broken zlib data
                                 return;
                             }
 
-                            _memory.LoadBank(memoryBank, testByteArray, 0);                              
+                            _memory.LoadBank(memoryBank, decompressed, 0);                              
                         }
                         else
                         {
-                            Array.Copy(_snapshotArray, offset + 3, tempByteContent, 0, length);
-                            _memory.LoadBank(memoryBank, tempByteContent, 0);                            
+                            Array.Copy(_snapshotArray, offset + 3, blockContent, 0, length);
+                            _memory.LoadBank(memoryBank, blockContent, 0);                            
                         }
                         break;
                     case "CRTR":
