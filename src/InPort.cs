@@ -399,7 +399,7 @@ namespace SP48
 
         public void HandleGameController(int controllerIndex, int dPadValue, int x, int y)
         {
-            int intController = _in31 & 240;
+            int buttonBits = _in31 & 240;
 
             int in31 = 0;
 
@@ -543,11 +543,11 @@ namespace SP48
 
             if (controllerIndex == 0 && _userSettings.JoystickDPad == "Kempston")
             {
-                _in31 = intController + in31;
+                _in31 = buttonBits + in31;
             }
             else if (controllerIndex == 1 && _userSettings.Joystick2DPad == "Kempston")
             {
-                _in31 = intController + in31;
+                _in31 = buttonBits + in31;
             }
         }
 
@@ -558,15 +558,15 @@ namespace SP48
         
         private void KeyToPort((int, int) keyPos, bool keyDown)
         {
-            var tempWord = keyDown ? 255 - (int)Math.Pow(2, keyPos.Item2) : (int)Math.Pow(2, keyPos.Item2);
+            var mask = keyDown ? 255 - (int)Math.Pow(2, keyPos.Item2) : (int)Math.Pow(2, keyPos.Item2);
 
             if (keyDown)
             {
-                _keyHalfRow[keyPos.Item1] = _keyHalfRow[keyPos.Item1] & tempWord;
+                _keyHalfRow[keyPos.Item1] = _keyHalfRow[keyPos.Item1] & mask;
             }
             else
             {
-                _keyHalfRow[keyPos.Item1] = _keyHalfRow[keyPos.Item1] | tempWord;
+                _keyHalfRow[keyPos.Item1] = _keyHalfRow[keyPos.Item1] | mask;
             }
         }
 
@@ -581,8 +581,7 @@ namespace SP48
                 // In +2A and +3 floating bus can only be read using lower bits of the port number
                 if (_memory.DisableMemoryPaging || (portNumber & 0x0FFD) != portNumber)
                 {
-                    floatingPortData = 0xFF;
-                    return floatingPortData;
+                    return 0xFF;
                 }
             }
             

@@ -97,9 +97,9 @@ namespace SP48
             if (pixelTstart >= 0 && row >= 0 && row <= 191 && colTstate < 128)
             {
                 float colPart = (colTstate + 1) / 8.0F;
-                float test = 1000 * (colPart - (int)colPart);
+                float thousandths = 1000 * (colPart - (int)colPart);
 
-                switch (test.ToString())
+                switch (thousandths.ToString())
                 {
                     case "125":
                         contentionDelay = 6;
@@ -147,10 +147,10 @@ namespace SP48
 
             if (pixelTstart >= 0 && row >= 0 && row <= 191 && colTstate < 128)
             {
-                float colPart = ((float)colTstate + 1) / (float)8;
-                float test = 1000 * (colPart - (int)colPart);
+                float colPart = (colTstate + 1) / 8.0F;
+                float thousandths = 1000 * (colPart - (int)colPart);
 
-                switch (test.ToString())
+                switch (thousandths.ToString())
                 {
                     case "125":
                         contentionDelay = 1;
