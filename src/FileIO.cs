@@ -56,14 +56,7 @@ namespace SP48
 
         public static bool FileExist(string file)
         {
-            bool exist = false;
-
-            if (File.Exists(file))
-            {
-                exist = true;
-            }
-
-            return exist;
+            return File.Exists(file);
         }
 
         public static void DeleteFile(string file)

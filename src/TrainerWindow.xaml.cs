@@ -24,7 +24,7 @@ namespace SP48
         public ObservableCollection<Trainer> Trainers { get; set; }
         public ObservableCollection<Poke> Pokes { get; set; }
 
-        private PokeFile _pokeFile { get; set; }
+        private PokeFile _pokeFile;
 
         private void UpdateGUI()
         {

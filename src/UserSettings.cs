@@ -11,7 +11,7 @@ namespace SP48
         public const int LargeBorderWidth = 48;
         public const int MediumBorderWidth = 32;
         public const int SmallBorderWidth = 16;
-        public const int ZeroBorderWidth = 00;
+        public const int ZeroBorderWidth = 0;
 
         public int HWMode { get; set; }
         public int RomIndex { get; set; }
@@ -70,7 +70,7 @@ namespace SP48
         }
         public void SaveCurrentSettings()
         {
-            Save(AppDomain.CurrentDomain.BaseDirectory + "Settings/Current.ssp");
+            Save(AppDomain.CurrentDomain.BaseDirectory + CurrentSettingsPath);
         }
         public UserSettings LoadDefaultSettings()
         {
@@ -84,8 +84,7 @@ namespace SP48
         }
         public UserSettings LoadCurrentSettings()
         {
-            var result = Load(AppDomain.CurrentDomain.BaseDirectory + CurrentSettingsPath);
-            return result;
+            return Load(AppDomain.CurrentDomain.BaseDirectory + CurrentSettingsPath);
         }
         public UserSettings Load(string filename)
         {
